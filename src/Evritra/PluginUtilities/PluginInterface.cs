@@ -17,4 +17,15 @@ namespace Evritra.PluginUtilities
         string OnNotification(string command, string data);
         void Stop();
     }
+
+    /// <summary>
+    /// Handed to a plugin by its host so that the plugin can call back into it; the host implements it.
+    /// </summary>
+    public abstract class PluginHostInvokerV1
+    {
+        /// <summary>
+        /// Passes a message to the host's log at one of the LogSeverity levels.
+        /// </summary>
+        public abstract void LogMessage(int level, string message);
+    }
 }
