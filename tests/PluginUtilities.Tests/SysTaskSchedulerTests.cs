@@ -259,29 +259,18 @@ namespace PluginUtilities.Tests
             Assert.Equal(new[] { "t2" }, _scheduler.EnabledTasks().Keys);
         }
 
-        [Fact]
-        public void RecordTaskNextRunTime_WritesNextRunTimeUnderHklm()
+        [Theory]
+        [InlineData("SYSTEM")]
+        [InlineData("USER")]
+        public void RecordTaskNextRunTime_WritesNextRunTimeUnderTheElevationsHive(string elevation)
         {
+            RegistryKey hive = elevation == "USER" ? Registry.Users : Registry.LocalMachine;
             _scheduler.CreateTask(Params("t1", "m1"));
-            Registry.LocalMachine.CreateSubKey(_regPath).Close();
+            hive.CreateSubKey(_regPath).Close();
 
-            _scheduler.RecordTaskNextRunTime(_regPath, "SYSTEM", "t1");
+            _scheduler.RecordTaskNextRunTime(_regPath, elevation, "t1");
 
-            using (var key = Registry.LocalMachine.OpenSubKey(_regPath))
-            {
-                Assert.Equal(_start.AddMinutes(30).ToString("s"), key.GetValue("NextRunTime"));
-            }
-        }
-
-        [Fact]
-        public void RecordTaskNextRunTime_User_WritesUnderHkeyUsers()
-        {
-            _scheduler.CreateTask(Params("t1", "m1"));
-            Registry.Users.CreateSubKey(_regPath).Close();
-
-            _scheduler.RecordTaskNextRunTime(_regPath, "USER", "t1");
-
-            using (var key = Registry.Users.OpenSubKey(_regPath))
+            using (var key = hive.OpenSubKey(_regPath))
             {
                 Assert.Equal(_start.AddMinutes(30).ToString("s"), key.GetValue("NextRunTime"));
             }
