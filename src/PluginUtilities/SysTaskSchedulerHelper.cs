@@ -98,13 +98,13 @@ namespace PluginUtilities
                     if (task != null)
                     {
                         _pluginHost.LogMessage(4, "Wait complete. Running task with guid " + taskGuid);
-                        var task_2 = task.Run();
+                        var runningTask = task.Run();
                         // Polls once a second and stops at the first check where the instance is
                         // not Running, which may be after the first second.
                         for (int i = 0; i < 60; i++)
                         {
                             System.Threading.Tasks.Task.Delay(1000).Wait();
-                            if (task_2.State != TaskState.Running)
+                            if (runningTask.State != TaskState.Running)
                             {
                                 break;
                             }
@@ -629,7 +629,7 @@ namespace PluginUtilities
             RegistryKey regKeyForMissedTask = null;
 
 
-            string lastRunTime = null;
+            string nextRunTime = null;
             DateTime nextRunTimeDateTime = DateTime.MaxValue;
             if (elevation.Contains("SYSTEM"))
             {
@@ -644,10 +644,10 @@ namespace PluginUtilities
             {
                 try
                 {
-                    lastRunTime = (string)regKeyForMissedTask.GetValue("NextRunTime", "Not found");
-                    if (lastRunTime != "Not found")
+                    nextRunTime = (string)regKeyForMissedTask.GetValue("NextRunTime", "Not found");
+                    if (nextRunTime != "Not found")
                     {
-                        if (DateTime.TryParse(lastRunTime, out nextRunTimeDateTime))
+                        if (DateTime.TryParse(nextRunTime, out nextRunTimeDateTime))
                         {
                             _pluginHost.LogMessage((int)LogSeverity.Error, "Comparing :" + DateTime.Now + " " + nextRunTimeDateTime);
                             // Local time is compared with the stored sortable time, which carries
