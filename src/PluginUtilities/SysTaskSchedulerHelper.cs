@@ -66,7 +66,7 @@ namespace PluginUtilities
 
         public void CreateTask(TaskParams param)
         {
-            _pluginHost.LogMessage(4, $"creating task :{param.TaskName}");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, $"creating task :{param.TaskName}");
 
             using (var ts = new TaskService())
             using (var td = ts.NewTask())
@@ -78,7 +78,7 @@ namespace PluginUtilities
                 SetAction(param, td);
                 using (var task = RegisterTask(param, ts, td))
                 {
-                    _pluginHost.LogMessage(4, $"task registered : {task.Name} path :{task.Path}");
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, $"task registered : {task.Name} path :{task.Path}");
                 }
             }
         }
@@ -97,7 +97,7 @@ namespace PluginUtilities
                 {
                     if (task != null)
                     {
-                        _pluginHost.LogMessage(4, "Wait complete. Running task with guid " + taskGuid);
+                        _pluginHost.LogMessage((int)LogSeverity.Debug, "Wait complete. Running task with guid " + taskGuid);
                         var runningTask = task.Run();
                         // Polls once a second and stops at the first check where the instance is
                         // not Running, which may be after the first second.
@@ -112,12 +112,12 @@ namespace PluginUtilities
                     }
                     else
                     {
-                        _pluginHost.LogMessage(4, "Not running the missed task with id " + taskGuid + " as it does not exist now. Maybe it was deleted.");
+                        _pluginHost.LogMessage((int)LogSeverity.Debug, "Not running the missed task with id " + taskGuid + " as it does not exist now. Maybe it was deleted.");
                     }
                 }
                 catch (Exception exInTask)
                 {
-                    _pluginHost.LogMessage(4, "Exception while running the missed task " + exInTask.Message);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while running the missed task " + exInTask.Message);
                 }
             }
         }
@@ -128,7 +128,7 @@ namespace PluginUtilities
         /// </summary>
         public bool DeleteTask(string messageId)
         {
-            _pluginHost.LogMessage(4, "search task for  :" + messageId);
+            _pluginHost.LogMessage((int)LogSeverity.Debug, "search task for  :" + messageId);
 
             using (TaskService ts = new TaskService())
             {
@@ -153,17 +153,17 @@ namespace PluginUtilities
 
                 if (tasksFolder != null)
                 {
-                    _pluginHost.LogMessage(4, "task folder path  :" + tasksFolder.Path);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "task folder path  :" + tasksFolder.Path);
 
                     foreach (Task taskobj in tasksFolder.Tasks)
                     {
-                        _pluginHost.LogMessage(4, "id for task is :" + messageId);
+                        _pluginHost.LogMessage((int)LogSeverity.Debug, "id for task is :" + messageId);
 
                         // Plain string equality on the description, so a task whose description
                         // holds a serialized Trigger never matches here.
                         if (messageId == taskobj.Definition.RegistrationInfo.Description)
                         {
-                            _pluginHost.LogMessage(4, "Delete the task with id :" + messageId);
+                            _pluginHost.LogMessage((int)LogSeverity.Debug, "Delete the task with id :" + messageId);
 
                             DeleteExistingTask(tasksFolder, taskobj);
                             return true;
@@ -181,7 +181,7 @@ namespace PluginUtilities
         /// </summary>
         public bool TaskAlreadyExists(string messageId)
         {
-            _pluginHost.LogMessage(4, "search task for  :" + messageId);
+            _pluginHost.LogMessage((int)LogSeverity.Debug, "search task for  :" + messageId);
 
             using (TaskService ts = new TaskService())
             {
@@ -203,14 +203,14 @@ namespace PluginUtilities
 
                 if (tasksFolder != null)
                 {
-                    _pluginHost.LogMessage(4, "task folder path  :" + tasksFolder.Path);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "task folder path  :" + tasksFolder.Path);
                     foreach (Task taskobj in tasksFolder.Tasks)
                     {
-                        _pluginHost.LogMessage(4, "id for task is :" + messageId);
+                        _pluginHost.LogMessage((int)LogSeverity.Debug, "id for task is :" + messageId);
 
                         if (messageId == taskobj.Definition.RegistrationInfo.Description)
                         {
-                            _pluginHost.LogMessage(4, "task found id :" + messageId);
+                            _pluginHost.LogMessage((int)LogSeverity.Debug, "task found id :" + messageId);
                             return true;
                         }
                     }
@@ -226,7 +226,7 @@ namespace PluginUtilities
         /// </summary>
         public bool TaskAlreadyExists(Trigger currentTrigger)
         {
-            _pluginHost.LogMessage(4, "search task Id:" + currentTrigger.TriggerAction.CmdParam.Data.MessageId);
+            _pluginHost.LogMessage((int)LogSeverity.Debug, "search task Id:" + currentTrigger.TriggerAction.CmdParam.Data.MessageId);
 
             using (TaskService ts = new TaskService())
             {
@@ -236,7 +236,7 @@ namespace PluginUtilities
 
                 if (tasksFolder != null)
                 {
-                    _pluginHost.LogMessage(4, "task folder path  :" + tasksFolder.Path);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "task folder path  :" + tasksFolder.Path);
                     using (var tasksCollection = tasksFolder.Tasks)
                     {
                         foreach (Task taskobj in tasksCollection)
@@ -250,14 +250,14 @@ namespace PluginUtilities
 
                                 if (tmptrigger != null && tmptrigger.TriggerAction.CmdParam.Data.MessageId.Equals(currentTrigger.TriggerAction.CmdParam.Data.MessageId))
                                 {
-                                    _pluginHost.LogMessage(4, "id for task is :" + tmptrigger.TriggerAction.CmdParam.Data.MessageId);
+                                    _pluginHost.LogMessage((int)LogSeverity.Debug, "id for task is :" + tmptrigger.TriggerAction.CmdParam.Data.MessageId);
 
                                     // Exact string comparison of the serialized JSON, so any
                                     // change in property values or serialized order counts as a
                                     // different task.
                                     if (JsonConvert.SerializeObject(currentTrigger).Equals(taskobj.Definition.RegistrationInfo.Description))
                                     {
-                                        _pluginHost.LogMessage(4, "TaskAlreadyExists : true");
+                                        _pluginHost.LogMessage((int)LogSeverity.Debug, "TaskAlreadyExists : true");
                                         return true;
                                     }
                                     DeleteExistingTask(tasksFolder, taskobj);
@@ -268,7 +268,7 @@ namespace PluginUtilities
                         }
                     }
                 }
-                _pluginHost.LogMessage(4, "TaskAlreadyExists : false");
+                _pluginHost.LogMessage((int)LogSeverity.Debug, "TaskAlreadyExists : false");
 
                 return false;
             }
@@ -333,7 +333,7 @@ namespace PluginUtilities
 
         private void DeleteExistingTask(TaskFolder taskFolder, Task task)
         {
-            _pluginHost.LogMessage(4, $"deleting task: {task.Name}");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, $"deleting task: {task.Name}");
             taskFolder.DeleteTask(task.Name);
         }
 
@@ -363,7 +363,7 @@ namespace PluginUtilities
         /// </summary>
         private void SetTrigger(TaskParams param, TaskDefinition td)
         {
-            _pluginHost.LogMessage(4, $"setting  trigger for :{param.TaskName}");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, $"setting  trigger for :{param.TaskName}");
             using (var trigger = new TimeTrigger())
             {
 
@@ -373,7 +373,7 @@ namespace PluginUtilities
                 // registering a trigger that would never fire.
                 if (DateTime.Compare(startTime, DateTime.Now) <= 0)
                 {
-                    _pluginHost.LogMessage(4, "trigger time alredy elapsed");
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "trigger time alredy elapsed");
                     trigger.StartBoundary = DateTime.Now.AddMinutes(2);
                 }
                 else
@@ -409,13 +409,13 @@ namespace PluginUtilities
 
         private void SetAction(TaskParams param, TaskDefinition td)
         {
-            _pluginHost.LogMessage(4, $"setting  action for :{param.TaskName}");
-            _pluginHost.LogMessage(4, $"exe path :{param.ExecutablePath}");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, $"setting  action for :{param.TaskName}");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, $"exe path :{param.ExecutablePath}");
             // ExeArgs must hold at least two space-separated parts; only the first two are kept
             // and each is wrapped in quotes, so an argument containing spaces is split.
             string[] splittedArgs = param.ExeArgs.Split(' ');
             string cmdParam = $"\"{splittedArgs[0]}\" \"{splittedArgs[1]}\"";
-            _pluginHost.LogMessage(4, $"Params :{cmdParam}");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, $"Params :{cmdParam}");
 
             using (var action = new ExecAction(param.ExecutablePath, cmdParam, null))
             {
@@ -425,7 +425,7 @@ namespace PluginUtilities
 
         private Task RegisterTask(TaskParams param, TaskService ts, TaskDefinition td)
         {
-            _pluginHost.LogMessage(4, "registering task :" + param.TaskName);
+            _pluginHost.LogMessage((int)LogSeverity.Debug, "registering task :" + param.TaskName);
 
             TaskFolder tasksFolder = ts.RootFolder;
             TasksFolderPath(ref tasksFolder);
@@ -490,14 +490,14 @@ namespace PluginUtilities
                     string nextRunTime = (string)regKeyForMissedTask.GetValue("NextRunTime", "Not found");
                     if (nextRunTime != "Not found" && nextRunTime == DateTime.MaxValue.ToString("s"))
                     {
-                        _pluginHost.LogMessage(4, "Next runtime already set to " + nextRunTime);
+                        _pluginHost.LogMessage((int)LogSeverity.Debug, "Next runtime already set to " + nextRunTime);
                         return true;
                     }
                 }
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(4, "Exception " + ex.Message);
+                _pluginHost.LogMessage((int)LogSeverity.Debug, "Exception " + ex.Message);
             }
             finally
             {
@@ -526,10 +526,10 @@ namespace PluginUtilities
 
                 if (regKeyForMissedTask != null)
                 {
-                    _pluginHost.LogMessage(4, "Setting NextRunTime for " + regPath);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Setting NextRunTime for " + regPath);
 
                     Dictionary<string, string> EnabledTasks = this.EnabledTasks();
-                    _pluginHost.LogMessage(4, "Enabled tasks count " + EnabledTasks.Count);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Enabled tasks count " + EnabledTasks.Count);
 
                     // Message tasks additionally count how often the message was shown and stop
                     // after maxRepeatCount displays.
@@ -540,13 +540,13 @@ namespace PluginUtilities
                         {
                             if (taskName == taskGuid)
                             {
-                                _pluginHost.LogMessage(4, "Guid found in enabled tasks: " + taskName);
+                                _pluginHost.LogMessage((int)LogSeverity.Debug, "Guid found in enabled tasks: " + taskName);
 
                                 string completeTaskFullPath = _taskCreationPath + @"\" + taskGuid;
                                 Task task = ts.GetTask(completeTaskFullPath);
                                 if (task != null)
                                 {
-                                    _pluginHost.LogMessage(4, "Task is found");
+                                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Task is found");
 
                                     // Stays MaxValue when the scheduler reports no next run, which
                                     // marks the task as finished for HasTaskAlreadyRun.
@@ -555,7 +555,7 @@ namespace PluginUtilities
                                     {
                                         if (isMessageTask)
                                         {
-                                            _pluginHost.LogMessage(4, "max repeat count for guid : " + maxRepeatCount);
+                                            _pluginHost.LogMessage((int)LogSeverity.Debug, "max repeat count for guid : " + maxRepeatCount);
 
                                             // The count is stored as a DWORD, so the cast fails if
                                             // the value was written as another type and the outer
@@ -569,7 +569,7 @@ namespace PluginUtilities
                                                 // catch then skips writing NextRunTime.
                                                 if (toastCount >= int.Parse(maxRepeatCount))
                                                 {
-                                                    _pluginHost.LogMessage(4, "as repetitions are already completed :Saving next run time " + taskNextRunTime.ToString());
+                                                    _pluginHost.LogMessage((int)LogSeverity.Debug, "as repetitions are already completed :Saving next run time " + taskNextRunTime.ToString());
                                                     // Writes the finished marker and leaves without
                                                     // saving the real next run time.
                                                     regKeyForMissedTask.SetValue("NextRunTime", taskNextRunTime.ToString("s"));
@@ -596,7 +596,7 @@ namespace PluginUtilities
                                         }
                                     }
 
-                                    _pluginHost.LogMessage(4, "Saving next run time " + taskNextRunTime.ToString());
+                                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Saving next run time " + taskNextRunTime.ToString());
                                     regKeyForMissedTask.SetValue("NextRunTime", taskNextRunTime.ToString("s"));
                                     break;
                                 }
@@ -609,7 +609,7 @@ namespace PluginUtilities
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(4, "Exception while recording last time " + ex);
+                _pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while recording last time " + ex);
             }
             finally
             {
@@ -662,14 +662,14 @@ namespace PluginUtilities
                 }
                 catch (Exception ex)
                 {
-                    _pluginHost.LogMessage(4, "Exception occurred: " + ex.Message);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Exception occurred: " + ex.Message);
                 }
                 finally
                 {
                     regKeyForMissedTask.Close();
                 }
             }
-            _pluginHost.LogMessage(4, "Action not missed");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, "Action not missed");
             return false;
         }
     }
