@@ -400,8 +400,7 @@ namespace PluginUtilities
                 trigger.Repetition.StopAtDurationEnd = true;
                 // A fixed far-future end boundary keeps the trigger active while still setting an
                 // explicit end.
-                DateTime endBound = new DateTime(9998, 12, 30, 23, 59, 59);
-                trigger.EndBoundary = endBound;
+                trigger.EndBoundary = new DateTime(9998, 12, 30, 23, 59, 59);
                 td.Triggers.Add(trigger);
             }
         }
@@ -560,7 +559,7 @@ namespace PluginUtilities
                                             // The count is stored as a DWORD, so the cast fails if
                                             // the value was written as another type and the outer
                                             // catch logs it.
-                                            int toastCount = (int)regKeyForMissedTask.GetValue("toastDisplayCount", (-1));
+                                            int toastCount = (int)regKeyForMissedTask.GetValue("toastDisplayCount", -1);
 
                                             if (toastCount != -1)
                                             {
